@@ -5,6 +5,7 @@ using System.Linq;
 using UnityEngine;
 using Aggro.Core;
 using Aggro.Core.Networking;
+using static Unity.Mathematics.math;
 using CrashoutCrew_SkysTheLimit.Patches;
 using static CrashoutCrew_SkysTheLimit.Patches.Grabbable_Patches;
 using static CrashoutCrew_SkysTheLimit.Patches.PredictedRigidbodyGroup_Patches;
