@@ -344,7 +344,8 @@ namespace Aggro.Core
 
         public bool _wasMovingLastFrame;
         public bool _serverSendRpc;
-        public uint _serverTick;
+        /// <summary>Starts at 1, so that a client's 0 means that no tick has arrived yet.</summary>
+        public uint _serverTick = 1;
         public uint _lastTick;
 
         public bool IsMoving() =>
