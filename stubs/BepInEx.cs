@@ -12,37 +12,21 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = Version;
-        }
-
-        public string GUID { get; }
-        public string Name { get; }
-        public string Version { get; }
+        public BepInPlugin(string GUID, string Name, string Version) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { HardDependency = 1 }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }
     }
 }
 
 namespace CrashoutCrew_LobbyEnforcer
 {
-    public enum EnforcementDirection { Both, ClientsMustHave, HostMustHave }
+    public enum EnforcementDirection { Both }
 
     public static class Enforcer
     {
