@@ -218,7 +218,10 @@ namespace Aggro.Core
 
         public void OnInitializeBehaviour() { }
 
-        /// <summary>The game's stacking update; 4 is its hard-coded stack limit.</summary>
+        /// <summary>
+        /// The game's stacking update; 4 is its hard-coded stack limit. The locals before it put the
+        /// limit in slot 4, so that it is stored with stloc.s as in the game's build.
+        /// </summary>
         public void OnUpdateSimulation()
         {
             var stack = new List<Entity>();
@@ -250,8 +253,11 @@ namespace Aggro.Core
             var body = other.rigidbody;
             body.isKinematic = true;
             body.velocity = body.angularVelocity = Vector3.zero;
-            other.transform.SetPositionAndRotation(container.position + container.rotation * new Vector3(0, level, 0), container.rotation);
+            PlaceAtLevel(other, container.position, container.rotation, level);
         }
+
+        static void PlaceAtLevel(Entity item, Vector3 position, Quaternion rotation, int level) =>
+            item.transform.SetPositionAndRotation(position + rotation * new Vector3(0, level, 0), rotation);
 
         public void ServerFixStack(Vector3 position, Quaternion rotation) => ServerFixStack(position, Vector3.zero, rotation);
 
@@ -262,7 +268,7 @@ namespace Aggro.Core
             GetStack(stack);
             for (int i = 0; i < stack.Count; i++)
             {
-                stack[i].transform.SetPositionAndRotation(position + rotation * new Vector3(0, i, 0), rotation);
+                PlaceAtLevel(stack[i], position, rotation, i);
                 if (!stack[i].rigidbody.isKinematic)
                     stack[i].rigidbody.velocity = velocity;
             }

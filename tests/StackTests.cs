@@ -29,6 +29,13 @@ sealed class Level
     }
 
     public Grabbable Base => Items[0];
+
+    /// <summary>Puts every body in the opposite state, far from anywhere the stack goes.</summary>
+    public void DisturbBodies()
+    {
+        foreach (var body in Bodies)
+            (body.isKinematic, body.position) = (!body.isKinematic, new Vector3(-50, 0, 0));
+    }
     public Rigidbody[] Bodies => Items.Select(i => i.entity.rigidbody).ToArray();
 
     public string Fingerprint() => string.Join("; ", Items.Select(i =>
@@ -62,8 +69,7 @@ public class StackTests
     {
         var bodies = level.Bodies;
         var expected = bodies.Select(b => (b.isKinematic, b.position)).ToArray();
-        foreach (var body in bodies)
-            (body.isKinematic, body.position) = (!body.isKinematic, new Vector3(-50, 0, 0));
+        level.DisturbBodies();
         level.Base._stack.Clear();
         Host.PlayRemoteClient();
         NetworkClient.Update();
@@ -268,8 +274,7 @@ public class StackTests
     {
         var level = new Level();
         Transitions[transition](level.Base, level);
-        foreach (var body in level.Bodies)
-            (body.isKinematic, body.position) = (!body.isKinematic, new Vector3(-50, 0, 0));
+        level.DisturbBodies();
         var afterServer = level.Fingerprint();
         NetworkClient.Update();
 
