@@ -68,7 +68,9 @@ public class GroupSyncTests
         Check(() => group.ServerAddToGroup(e[1]), e[0], e[1]);
         Check(() => group.ServerResetGroup(), e[0]);
         group.ServerAddToGroup(e[0]);
-        Assert.Equal(new[] { e[0] }, Extended(group).serverGroup);
+        group.ServerAddToGroup(e[1]);
+        group.ServerRemoveFromGroup(e[0]);
+        Assert.Equal(new[] { e[0], e[1] }, Extended(group).serverGroup);
     }
 
     [Fact]

@@ -402,7 +402,11 @@ namespace CrashoutCrew_SkysTheLimit.Patches {
         [HarmonyPatch(nameof(Grabbable.UserCode_RpcSetPlaceInPlayerGrabber__Entity__Entity__Entity__Entity))]
         [HarmonyPrefix]
         public static bool UserCode_RpcSetPlaceInPlayerGrabber__Entity__Entity__Entity__Entity(Grabbable __instance, Entity player, Entity e2, Entity e3, Entity e4) {
-            if (__instance.isServer) return false;
+            // A host has already placed the stack on the server path; it only plays the sound.
+            if (__instance.isServer) {
+                AudioManager.PlaySfx(__instance.pickUpSfx, __instance.entity.transform.position);
+                return false;
+            }
             // A missing grabber leaves the snapshot pending, as with a missing holder.
             if (!player.TryGetObject<PlayerGrabber>(out var grabber)) return false;
 
@@ -414,7 +418,6 @@ namespace CrashoutCrew_SkysTheLimit.Patches {
                 __instance.SetKinematic(stack[i], grabberTransform, i);
             }
 
-            // The server and a host return above, so only remote clients play the pickup sound.
             AudioManager.PlaySfx(__instance.pickUpSfx, __instance.entity.transform.position);
             return false;
         }

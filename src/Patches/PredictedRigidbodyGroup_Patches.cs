@@ -72,10 +72,10 @@ namespace CrashoutCrew_SkysTheLimit.Patches
         public static bool OnServerRemoveFromGroup(PredictedRigidbodyGroup __instance, Entity e)
         {
             if (!NetworkServer.active) return true;
+            // The root cannot be removed as a member, because receivers treat entry 0 as the root.
+            if (e == __instance.entity) return false;
 
             var serverGroup = GetExtendedGroup(__instance);
-            // Removing the root here is allowed, and after that the next member becomes entry 0 in
-            // the payload.
             serverGroup.Remove(e);
 
             __instance.SetDirty();
