@@ -857,7 +857,7 @@ namespace CrashoutCrew_SkysTheLimit.Patches
             var extended = GetExtendedData(prg);
 
             // Byte can only encode up to 255, so the group is capped at that size
-            int count = Math.Min(extended.serverGroup.Count, 255);
+            int count = Math.Min(extended.serverGroup.Count, byte.MaxValue);
             payload.count = (byte)count;
 
             if (count == 0) return payload;
@@ -880,8 +880,8 @@ namespace CrashoutCrew_SkysTheLimit.Patches
                     moving = prgCNG.IsMoving();
                     // Bit 0 marks a moving entity and bit 1 marks constrainedUpRight. Entities
                     // that do not exist send a flag of 0.
-                    if (moving) flag |= 0b00000001;
-                    if (prgCNG.constrainedUpRight) flag |= 0b00000010;
+                    if (moving) flag |= ExtendedRigidbodyGroupPayload.MovingBit;
+                    if (prgCNG.constrainedUpRight) flag |= ExtendedRigidbodyGroupPayload.UprightBit;
                 }
                 payload.flags.Add(flag);
 
