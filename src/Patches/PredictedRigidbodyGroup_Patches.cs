@@ -125,9 +125,9 @@ namespace CrashoutCrew_SkysTheLimit.Patches
             // size.
             var posArr = positions.ToArray();
             var rotArr = rotations.ToArray();
-            var velOut = new Vector3[groupArr.Length];
+            var velArr = new Vector3[groupArr.Length];
 
-            StackNetworkHandler.TeleportInternal(groupArr, posArr, rotArr, velOut);
+            StackNetworkHandler.TeleportInternal(groupArr, posArr, rotArr, velArr);
 
             var msg = new ServerTeleportMsg1 { entities = groupArr, positions = posArr, rotations = rotArr };
             NetworkServer.SendToAll(msg, Channels.Reliable);
@@ -152,9 +152,9 @@ namespace CrashoutCrew_SkysTheLimit.Patches
             var posArr = positions.ToArray();
             // Only one rotation is sent. Each client expands it back to one per entity.
             var rotArr = System.Linq.Enumerable.Repeat(rotation, groupArr.Length).ToArray();
-            var velOut = new Vector3[groupArr.Length];
+            var velArr = new Vector3[groupArr.Length];
 
-            StackNetworkHandler.TeleportInternal(groupArr, posArr, rotArr, velOut);
+            StackNetworkHandler.TeleportInternal(groupArr, posArr, rotArr, velArr);
 
             var msg = new ServerTeleportMsg2 { entities = groupArr, positions = posArr, rotation = rotation };
             NetworkServer.SendToAll(msg, Channels.Reliable);
@@ -370,7 +370,7 @@ namespace CrashoutCrew_SkysTheLimit.Patches
             return false;
         }
 
-        private static ExtendedRigidbodyGroupState GetRigidbodyGroupState(PredictedRigidbodyGroup __instance, ExtendedRigidbodyGroupPayload payload, double timestamp)
+        private static ExtendedRigidbodyGroupState GetRigidbodyGroupState(PredictedRigidbodyGroup prg, ExtendedRigidbodyGroupPayload payload, double timestamp)
         {
             var state = new ExtendedRigidbodyGroupState();
             state.timestamp = timestamp;
@@ -379,7 +379,7 @@ namespace CrashoutCrew_SkysTheLimit.Patches
                 state.group.Add(new RigidbodyGroupEntryState
                 {
                     // i=0 is root NB, i>0 is payload.entities for i-1
-                    entity = (i == 0) ? __instance.entity : payload.entities[i - 1],
+                    entity = (i == 0) ? prg.entity : payload.entities[i - 1],
                     position = payload.positions[i],
                     rotation = payload.rotations[i],
                     velocity = payload.velocities[i],
@@ -389,7 +389,7 @@ namespace CrashoutCrew_SkysTheLimit.Patches
             return state;
         }
 
-        private static void OnReceivedState(PredictedRigidbodyGroup __instance, in ExtendedRigidbodyGroupState groupState)
+        private static void OnReceivedState(PredictedRigidbodyGroup prg, in ExtendedRigidbodyGroupState groupState)
         {
             var currentPositions = new List<Vector3>();
             var currentPositionSqrMagnitudes = new List<float>();
@@ -412,7 +412,7 @@ namespace CrashoutCrew_SkysTheLimit.Patches
             // server sends position of the object while it is moving. it stops syncing when the object stops moving.
             // to correct the last sent position even when not moving, we should constantly compare the last received
             // state's position/rotation with our current position/rotation.
-            if (__instance.compareLastFirst)
+            if (prg.compareLastFirst)
             {
                 // When nothing differs beyond the thresholds, the state is only recorded and no
                 // correction is attempted.
@@ -422,8 +422,8 @@ namespace CrashoutCrew_SkysTheLimit.Patches
                     // position is compared with tolerance because hard snap is noticeable.
                     // rotation is compared with tolerance because fetching Quaternion.Angle
                     // is expensive, and most rotations don't move anyway.
-                    if (currentPositionSqrMagnitudes[i] >= __instance.positionCorrectionThresholdSqr ||
-                        Quaternion.Angle(groupState.group[i].rotation, currentRotations[i]) >= __instance.rotationCorrectionThreshold)
+                    if (currentPositionSqrMagnitudes[i] >= prg.positionCorrectionThresholdSqr ||
+                        Quaternion.Angle(groupState.group[i].rotation, currentRotations[i]) >= prg.rotationCorrectionThreshold)
                     {
                         alreadyProcessed = false;
                         break;
@@ -436,16 +436,16 @@ namespace CrashoutCrew_SkysTheLimit.Patches
                     //
                     // Any latency caused by this is inconsequential to the client since the server
                     // doesn't send replication messages unless the client is moving.
-                    __instance.RecordState();
+                    prg.RecordState();
                     return;
                 }
             }
 
             // Always record state - this enables lag compensation if we receive a state that's
             // so old that it's outside of history which will cause us to snap to it
-            __instance.RecordState();
+            prg.RecordState();
 
-            var extended = GetExtendedData(__instance);
+            var extended = GetExtendedData(prg);
 
             // the correction buffer can only wrap around if we aren't getting enough data to have a buffer size of stateHistoryLimit.
             // just skip everything until we have enough.
@@ -459,11 +459,11 @@ namespace CrashoutCrew_SkysTheLimit.Patches
             {
                 // if it's older than the oldest entry, insertion would fail.
                 // log a warning for now.
-                if (extended.stateHistory.Count >= __instance.stateHistoryLimit)
-                    UnityEngine.Debug.LogWarning($"Hard correcting client object {__instance.name} because the client is too far behind the server. History of size={extended.stateHistory.Count} @ t={groupState.timestamp:F3} oldest={oldest.timestamp:F3} newest={newest.timestamp:F3}. This would cause the client to be out of sync as long as it's behind.");
+                if (extended.stateHistory.Count >= prg.stateHistoryLimit)
+                    UnityEngine.Debug.LogWarning($"Hard correcting client object {prg.name} because the client is too far behind the server. History of size={extended.stateHistory.Count} @ t={groupState.timestamp:F3} oldest={oldest.timestamp:F3} newest={newest.timestamp:F3}. This would cause the client to be out of sync as long as it's behind.");
 
                 // force apply state. we don't have a past entry to sample in interpolation
-                ApplyState(__instance, groupState);
+                ApplyState(prg, groupState);
                 return;
             }
 
@@ -472,10 +472,10 @@ namespace CrashoutCrew_SkysTheLimit.Patches
             if (newest.timestamp < groupState.timestamp)
             {
                 // skip if difference to last is negligible (we would "over-correct" to the last recorded otherwise)
-                bool hasAnyChanged = currentPositionSqrMagnitudes.Any(t => t >= __instance.positionCorrectionThresholdSqr);
+                bool hasAnyChanged = currentPositionSqrMagnitudes.Any(t => t >= prg.positionCorrectionThresholdSqr);
                 if (!hasAnyChanged) return; // Skip interpolation
 
-                ApplyState(__instance, groupState);
+                ApplyState(prg, groupState);
                 return;
             }
 
@@ -486,26 +486,24 @@ namespace CrashoutCrew_SkysTheLimit.Patches
                 // overwriting it until there is buffer for A and B again.
                 // => if that happens simply hard snap to outside the buffer.
                 UnityEngine.Debug.LogError($"Failed to sample history of size={extended.stateHistory.Count} @ t={groupState.timestamp:F3} oldest={oldest.timestamp:F3} newest={newest.timestamp:F3}. This should never happen because the timestamp is within history.");
-                ApplyState(__instance, groupState);
+                ApplyState(prg, groupState);
                 return;
             }
 
             // interpolate the recorded state at the received timestamp
             var computed = ExtendedRigidbodyGroupState.Interpolate(before, after, (float)t);
 
-            // The name is misleading: the flag is set when any single entry differs from the
-            // interpolated history.
-            bool hasEveryPosition = false;
+            bool anyEntryDiffers = false;
             for (int i = 0; i < groupState.group.Count; ++i)
             {
                 var entry = groupState.group[i];
                 // This assumes the recorded history has the same group layout as the incoming
                 // state.
                 var compare = computed.group[i];
-                if (Vector3.SqrMagnitude(entry.position - compare.position) >= __instance.positionCorrectionThresholdSqr ||
-                    Quaternion.Angle(entry.rotation, compare.rotation) >= __instance.rotationCorrectionThreshold)
+                if (Vector3.SqrMagnitude(entry.position - compare.position) >= prg.positionCorrectionThresholdSqr ||
+                    Quaternion.Angle(entry.rotation, compare.rotation) >= prg.rotationCorrectionThreshold)
                 {
-                    hasEveryPosition = true;
+                    anyEntryDiffers = true;
                     break;
                 }
             }
@@ -513,19 +511,19 @@ namespace CrashoutCrew_SkysTheLimit.Patches
             // skip if hard snap isn't necessary
             // this is quite common for static objects. checking this here avoids a lot of
             // pointless correction calls where nothing would be corrected at all.
-            if (!hasEveryPosition) return;
+            if (!anyEntryDiffers) return;
 
             // calculate correction & delta
-            var corrected = CorrectHistory(extended.stateHistory, __instance.stateHistoryLimit, groupState, before, after, afterIndex);
+            var corrected = CorrectHistory(extended.stateHistory, prg.stateHistoryLimit, groupState, before, after, afterIndex);
 
             // apply correction
-            ApplyState(__instance, corrected);
+            ApplyState(prg, corrected);
         }
 
-        private static void ApplyState(PredictedRigidbodyGroup __instance, in ExtendedRigidbodyGroupState groupState)
+        private static void ApplyState(PredictedRigidbodyGroup prg, in ExtendedRigidbodyGroupState groupState)
         {
             bool hardSnap = false;
-            float snapThresholdSqr = __instance.snapThreshold * __instance.snapThreshold;
+            float snapThresholdSqr = prg.snapThreshold * prg.snapThreshold;
 
             for (int i = 0; i < groupState.group.Count; ++i)
             {
@@ -569,7 +567,7 @@ namespace CrashoutCrew_SkysTheLimit.Patches
                 }
 
                 // clear existing local history and add new source of truth in ExtendedPredictedRigidbodyGroup
-                var extended = GetExtendedData(__instance);
+                var extended = GetExtendedData(prg);
                 extended.stateHistory.Clear();
                 extended.stateHistory.Add(groupState.timestamp, groupState);
                 return;
@@ -876,12 +874,12 @@ namespace CrashoutCrew_SkysTheLimit.Patches
                 bool moving = false;
                 if (exists)
                 {
-                    var prgCNG = e.predictedRigidbodyGroup;
-                    moving = prgCNG.IsMoving();
+                    var memberPrg = e.predictedRigidbodyGroup;
+                    moving = memberPrg.IsMoving();
                     // Bit 0 marks a moving entity and bit 1 marks constrainedUpRight. Entities
                     // that do not exist send a flag of 0.
                     if (moving) flag |= ExtendedRigidbodyGroupPayload.MovingBit;
-                    if (prgCNG.constrainedUpRight) flag |= ExtendedRigidbodyGroupPayload.UprightBit;
+                    if (memberPrg.constrainedUpRight) flag |= ExtendedRigidbodyGroupPayload.UprightBit;
                 }
                 payload.flags.Add(flag);
 
@@ -901,9 +899,9 @@ namespace CrashoutCrew_SkysTheLimit.Patches
                     // to everything as if it was in the air
                     if (moving)
                     {
-                        var cngRB = e.rigidbody;
-                        payload.velocities.Add(cngRB.velocity);
-                        payload.angularVelocities.Add(cngRB.angularVelocity);
+                        var memberRb = e.rigidbody;
+                        payload.velocities.Add(memberRb.velocity);
+                        payload.angularVelocities.Add(memberRb.angularVelocity);
                     }
                     else
                     {
