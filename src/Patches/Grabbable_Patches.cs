@@ -111,7 +111,7 @@ namespace CrashoutCrew_SkysTheLimit.Patches {
                     break;
                 }
             }
-            return il.AsEnumerable();
+            return il;
         }
 
         [HarmonyPatch(nameof(Grabbable.ServerBackFromOutbound))]

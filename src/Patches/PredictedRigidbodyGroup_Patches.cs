@@ -151,7 +151,7 @@ namespace CrashoutCrew_SkysTheLimit.Patches
 
             var posArr = positions.ToArray();
             // Only one rotation is sent. Each client expands it back to one per entity.
-            var rotArr = System.Linq.Enumerable.Repeat(rotation, groupArr.Length).ToArray();
+            var rotArr = Enumerable.Repeat(rotation, groupArr.Length).ToArray();
             var velArr = new Vector3[groupArr.Length];
 
             StackNetworkHandler.TeleportInternal(groupArr, posArr, rotArr, velArr);
@@ -174,8 +174,8 @@ namespace CrashoutCrew_SkysTheLimit.Patches
             if (groupArr.Length == 0) return true;
 
             var posArr = positions.ToArray();
-            var rotArr = System.Linq.Enumerable.Repeat(rotation, groupArr.Length).ToArray();
-            var velArr = System.Linq.Enumerable.Repeat(velocity, groupArr.Length).ToArray();
+            var rotArr = Enumerable.Repeat(rotation, groupArr.Length).ToArray();
+            var velArr = Enumerable.Repeat(velocity, groupArr.Length).ToArray();
 
             StackNetworkHandler.TeleportInternal(groupArr, posArr, rotArr, velArr);
 
@@ -460,7 +460,7 @@ namespace CrashoutCrew_SkysTheLimit.Patches
                 // if it's older than the oldest entry, insertion would fail.
                 // log a warning for now.
                 if (extended.stateHistory.Count >= prg.stateHistoryLimit)
-                    UnityEngine.Debug.LogWarning($"Hard correcting client object {prg.name} because the client is too far behind the server. History of size={extended.stateHistory.Count} @ t={groupState.timestamp:F3} oldest={oldest.timestamp:F3} newest={newest.timestamp:F3}. This would cause the client to be out of sync as long as it's behind.");
+                    Debug.LogWarning($"Hard correcting client object {prg.name} because the client is too far behind the server. History of size={extended.stateHistory.Count} @ t={groupState.timestamp:F3} oldest={oldest.timestamp:F3} newest={newest.timestamp:F3}. This would cause the client to be out of sync as long as it's behind.");
 
                 // force apply state. we don't have a past entry to sample in interpolation
                 ApplyState(prg, groupState);
@@ -485,7 +485,7 @@ namespace CrashoutCrew_SkysTheLimit.Patches
                 // this can happen if the client is too far behind the server: the jitter buffer will keep
                 // overwriting it until there is buffer for A and B again.
                 // => if that happens simply hard snap to outside the buffer.
-                UnityEngine.Debug.LogError($"Failed to sample history of size={extended.stateHistory.Count} @ t={groupState.timestamp:F3} oldest={oldest.timestamp:F3} newest={newest.timestamp:F3}. This should never happen because the timestamp is within history.");
+                Debug.LogError($"Failed to sample history of size={extended.stateHistory.Count} @ t={groupState.timestamp:F3} oldest={oldest.timestamp:F3} newest={newest.timestamp:F3}. This should never happen because the timestamp is within history.");
                 ApplyState(prg, groupState);
                 return;
             }
@@ -549,9 +549,8 @@ namespace CrashoutCrew_SkysTheLimit.Patches
 
             if (hardSnap)
             {
-                foreach (var v in groupState.group)
+                foreach (var entry in groupState.group)
                 {
-                    var entry = v;
                     if (!entry.entity.Exists()) continue;
 
                     var body = entry.entity.predictedRigidbodyGroup.predictedRigidbody;
@@ -574,9 +573,8 @@ namespace CrashoutCrew_SkysTheLimit.Patches
             }
             else
             {
-                foreach (var v in groupState.group)
+                foreach (var entry in groupState.group)
                 {
-                    var entry = v;
                     if (!entry.entity.Exists()) continue;
                     var rb = entry.entity.predictedRigidbodyGroup.predictedRigidbody;
                     // MovePosition and MoveRotation carry the body to the target during the next
@@ -848,7 +846,7 @@ namespace CrashoutCrew_SkysTheLimit.Patches
 
             if (!NetworkServer.active)
             {
-                UnityEngine.Debug.LogWarning("[Server] ServerGetPayload called when server was not active");
+                Debug.LogWarning("[Server] ServerGetPayload called when server was not active");
                 return payload;
             }
 
@@ -861,7 +859,7 @@ namespace CrashoutCrew_SkysTheLimit.Patches
             if (count == 0) return payload;
 
             // The receiver uses dt as the send interval when it places the state in time.
-            payload.dt = UnityEngine.Time.deltaTime;
+            payload.dt = Time.deltaTime;
 
             for (int i = 0; i < count; ++i)
             {
